@@ -1,0 +1,13 @@
+/*
+ * Defines an immutable record holding one log line as two strings.
+ */
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
+
+namespace BioSortAI.ViewModels;
+
+/// <summary>
+/// Timestamp is plain text, so equality compares it as characters.
+/// </summary>
+public sealed record LogEntry(string Timestamp, string Message);

@@ -1,6 +1,7 @@
 /*
  * Opens a YOLO model from its path and hands every call on to the backend that its file extension
- * names: ONNX models run in process, other formats are refused.
+ * names: ONNX models run in process, .pt and .engine models in an Ultralytics Python worker, other
+ * formats are refused.
  */
 using System.IO;
 using BioSortAI.Models;
@@ -23,6 +24,7 @@ public sealed class YoloEngine : IYoloBackend
         return extension switch
         {
             ".onnx" => new YoloEngine(new OnnxYoloBackend(modelPath)),
+            ".pt" or ".engine" => new YoloEngine(new UltralyticsYoloBackend(modelPath)),
             _ => throw new NotSupportedException($"Models of type '{extension}' are not supported."),
         };
     }

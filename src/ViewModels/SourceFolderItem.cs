@@ -73,5 +73,6 @@ public sealed partial class SourceFolderItem : ObservableObject
         ImageCount = ImageSortService.EnumerateImages(Path).Count;
         LabeledCount = ImageSortService.CountLabeledImages(Path);
         OnPropertyChanged(nameof(Exists));
+        OnPropertyChanged(nameof(CountLabel));
     }
 }

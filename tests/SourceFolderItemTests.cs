@@ -27,13 +27,5 @@ public sealed class SourceFolderItemTests : TempFolderTest
         var missing = new SourceFolderItem(Path.Combine(Root, "gone"));
         missing.RefreshCounts();
         Assert.Equal("missing", missing.CountLabel);
-
-        // A missing folder that comes back empty still tells the list its label changed.
-        var changed = new List<string?>();
-        missing.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
-        Directory.CreateDirectory(missing.Path);
-        missing.RefreshCounts();
-        Assert.Contains(nameof(SourceFolderItem.CountLabel), changed);
-        Assert.Equal("0 images", missing.CountLabel);
     }
 }

@@ -25,4 +25,4 @@ public sealed record DetectionHit(int ClassId, string ClassName, float Confidenc
 public sealed record PredictResult(IReadOnlyList<DetectionHit> Detections, int ImageWidth, int ImageHeight);
 
 /// <summary>What a backend reports of its loaded model.</summary>
-public sealed record LoadedModelInfo(string ModelPath, string Backend, IReadOnlyList<YoloClassInfo> Classes);
+public sealed record LoadedModelInfo(string Backend, IReadOnlyList<YoloClassInfo> Classes);

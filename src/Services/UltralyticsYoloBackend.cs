@@ -41,7 +41,7 @@ public sealed class UltralyticsYoloBackend : IYoloBackend
                 .Select(name => new YoloClassInfo(int.Parse(name.Name), name.Value.GetString()!))
                 .OrderBy(c => c.Id)
                 .ToList();
-            Info = new LoadedModelInfo(modelPath, "Ultralytics", classes);
+            Info = new LoadedModelInfo("Ultralytics", classes);
         }
         catch
         {

@@ -1,10 +1,6 @@
 /*
  * Defines an immutable record holding one log line as two strings.
  */
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using CommunityToolkit.Mvvm.Messaging;
-
 namespace BioSortAI.ViewModels;
 
 /// <summary>

@@ -63,7 +63,6 @@ public sealed class UltralyticsYoloBackend : IYoloBackend
             var hits = root.GetProperty("boxes").EnumerateArray()
                 .Select(b => new DetectionHit(b[0].GetInt32(), b[1].GetString()!, b[2].GetSingle(), b[3].GetSingle(), b[4].GetSingle(),
                                               b[5].GetSingle() - b[3].GetSingle(), b[6].GetSingle() - b[4].GetSingle()))
-                .OrderByDescending(hit => hit.Confidence)
                 .ToList();
             return new PredictResult(hits, root.GetProperty("width").GetInt32(), root.GetProperty("height").GetInt32());
         }, cancellationToken);
